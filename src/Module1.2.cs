@@ -21,8 +21,8 @@ internal partial class Module1
             string a;
             string b;
             string text = ResolveLibraryId(p, libGuid);
-            b = new string(bbv((StringData*)famGuid));
-            a = new string(bbv((StringData*)stdFamGUID));
+            b = new string(GetStringChars((StringData*)famGuid));
+            a = new string(GetStringChars((StringData*)stdFamGUID));
             // A malformed standard family GUID throws here, inside the try, so it is reported as
             // message 13047 like any service failure.
             Guid guid = new Guid(a);
@@ -254,7 +254,7 @@ internal partial class Module1
     internal static unsafe Package GetFamilyPackage(C4UpdateTool* p, NativeBlock* famID, NativeBlock* libraryID)
     {
         Package package = null;
-        string str = new string(bbv((StringData*)famID));
+        string str = new string(GetStringChars((StringData*)famID));
         // A bad family GUID throws outside the try and reaches the caller, while service errors
         // return null.
         Guid guid = new Guid(str);
@@ -328,7 +328,7 @@ internal partial class Module1
         IntPtr value = new IntPtr(*(int*)ptr);
         GCHandle gCHandle = (GCHandle)value;
         SecurityContext securityContext = ((SignInUtil)gCHandle.Target).GetSecurityContext();
-        string str = new string(bbv((StringData*)famID));
+        string str = new string(GetStringChars((StringData*)famID));
         Guid guid = new Guid(str);
         IntPtr value2 = new IntPtr(*(int*)((long)p + 104L));
         gCHandle = (GCHandle)value2;
@@ -910,17 +910,17 @@ internal partial class Module1
 
     internal static unsafe void ClearFdState(NodeValueFd* p)
     {
-        bca((NativeBlock*)p);
+        ReleaseString((NativeBlock*)p);
     }
 
     internal static unsafe void ClearFaState(NodeValueFa* p)
     {
-        bca((NativeBlock*)p);
+        ReleaseString((NativeBlock*)p);
     }
 
     internal static unsafe void ClearFfState(NodeValueFf* p)
     {
-        bca((NativeBlock*)p);
+        ReleaseString((NativeBlock*)p);
     }
 
     internal static unsafe void SetKeyValueAt(ATL.ax* p, int nIndex, char** key, char** val)

@@ -516,13 +516,13 @@ internal partial class Module1
         return null;
     }
     /// <summary>
-    /// The 12-byte block starts with a count of 1 and owns a fresh BSTR copy of text. If allocation
+    /// The Data_t block starts with a count of 1 and owns a fresh BSTR copy of text. If allocation
     /// fails for non-null text, an out-of-memory HRESULT is raised through _com_issue_error. A null
     /// text gives a null m_wstr with no error.
     /// </summary>
     internal static unsafe _bstr_t* InitBstrFromWide(_bstr_t* bstr, char* text)
     {
-        var data = (_bstr_t.Data_t*)@new(12u);
+        var data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
         var constructed = false;
         _bstr_t.Data_t* result = null;
         try
@@ -567,7 +567,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe _bstr_t* InitBstrFromBuffer(_bstr_t* bstr, char* source, bool fCopy)
     {
-        var data = (_bstr_t.Data_t*)@new(12u);
+        var data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
         var constructed = false;
         _bstr_t.Data_t* result = null;
         try
@@ -636,7 +636,7 @@ internal partial class Module1
             bstr->m_Data = null;
         }
 
-        var data = (_bstr_t.Data_t*)@new(12u);
+        var data = (_bstr_t.Data_t*)@new((uint)sizeof(_bstr_t.Data_t));
         var constructed = false;
         _bstr_t.Data_t* result = null;
         try
@@ -874,10 +874,10 @@ internal partial class Module1
         try
         {
             ServiceHost* serviceHost = (ServiceHost*)((long)tool + 104);
-            CCServerProxies.Content.DerivedFamilyLink derivedFamilyLink = CCServerProxies.Content.ContentServiceMethods.GetDerivedFamilyLink(GetServiceClient(serviceHost).GetAnonymousSecurityContext(), GetLibraryGuid(tool, GetFamilyLibraryLocation(userFamily)), familyKey);
+            CCServerProxies.Content.DerivedFamilyLink derivedFamilyLink = CCServerProxies.Content.ContentServiceMethods.GetDerivedFamilyLink(GetSignInUtil(serviceHost).GetAnonymousSecurityContext(), ResolveLibraryId(tool, GetFamilyLibraryLocation(userFamily)), familyKey);
             if (derivedFamilyLink != null && derivedFamilyLink.Active && derivedFamilyLink.SrcRevisionIdSpecified)
             {
-                Guid sourceVersion = CCServerProxies.Content.ContentServiceMethods.GetObjectVersion(GetServiceClient(serviceHost).GetAnonymousSecurityContext(), GetLibraryGuid(tool, sourceLib), familyGuid, "http://www.autodesk.com/msd/plm/schema/library", "Family");
+                Guid sourceVersion = CCServerProxies.Content.ContentServiceMethods.GetObjectVersion(GetSignInUtil(serviceHost).GetAnonymousSecurityContext(), ResolveLibraryId(tool, sourceLib), familyGuid, "http://www.autodesk.com/msd/plm/schema/library", "Family");
                 result = sourceVersion.CompareTo(derivedFamilyLink.SrcRevisionId) != 0;
             }
             else
