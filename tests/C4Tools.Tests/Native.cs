@@ -28,6 +28,17 @@ internal static unsafe class Native
         return block;
     }
 
+    /// <summary>
+    /// The characters, embedded nulls too, as a BSTR on the heap stand-in.
+    /// </summary>
+    internal static char* Chars(string text)
+    {
+        fixed (char* chars = text)
+        {
+            return Module1.SysAllocStringByteLen((sbyte*)chars, (uint)text.Length * 2);
+        }
+    }
+
     internal static string Text(NativeBlock* block)
     {
         return new string(Module1.GetStringChars((StringData*)block));
