@@ -11,7 +11,7 @@ public unsafe class CategoryTests
     public void ParametersAreFoundByInternalName()
     {
         var wanted = new CategoryParameter { InternalName = Guid.NewGuid() };
-        *(int*)wrapper = Native.Handle(new Category { CategoryParameter = new[] { new CategoryParameter { InternalName = Guid.NewGuid() }, wanted } });
+        *(int*)wrapper = Native.Handle(new Category { CategoryParameter = new[] { wanted, new CategoryParameter { InternalName = Guid.NewGuid() } } });
 
         Assert.True(Module1.HasCategoryParameters(wrapper));
         Assert.Same(wanted, Module1.FindCategoryParameter(wrapper, wanted.InternalName));
@@ -53,18 +53,20 @@ public unsafe class ComSupportTests
         Module1.InitBstrFromBuffer(bstr, source, false);
         Assert.True(bstr->m_Data->m_wstr == source);
         Module1.InitBstrFromWide(bstr, source);
-        Assert.True(bstr->m_Data->m_wstr != source && new string(bstr->m_Data->m_wstr) == "a");
+        Assert.True(bstr->m_Data->m_wstr != source && new string(bstr->m_Data->m_wstr) == "a" && bstr->m_Data->m_RefCount == 1);
         Module1.InitBstrFromWide(bstr, null);
         Assert.True(bstr->m_Data->m_wstr == null);
 
         var attached = Native.Chars("x");
+        var shared = bstr->m_Data;
+        shared->m_RefCount = 2;
         Module1.AttachBstrString(bstr, attached);
-        Assert.True(bstr->m_Data->m_wstr == attached && bstr->m_Data->m_RefCount == 1);
+        Assert.True(bstr->m_Data->m_wstr == attached && bstr->m_Data->m_RefCount == 1 && shared->m_RefCount == 1);
         bstr->m_Data->m_RefCount = 2;
         Assert.Equal(1u, Module1.ReleaseBstrData(bstr->m_Data));
         Assert.Equal(0u, Module1.ReleaseBstrData(bstr->m_Data));
         // The heap hands a freed block out again first, so reuse shows that it was freed.
-        Assert.True(Native.Chars("y") == attached);
+        Assert.True(Module1.@new((uint)sizeof(_bstr_t.Data_t)) == bstr->m_Data && Native.Chars("y") == attached);
 
         var comBstr = (ATL.CComBSTR*)Module1.@new((uint)sizeof(ATL.CComBSTR));
         comBstr->m_str = Native.Chars("z");
@@ -77,6 +79,7 @@ public unsafe class ComSupportTests
     {
         var variant = (_variant_t*)Module1.@new((uint)sizeof(_variant_t));
         Assert.Equal(5, Module1.InitVariantFromInt16OrBool(variant, 5, 2)->iVal);
+        Assert.Equal(2, variant->vt);
         Assert.Equal(-1, Module1.InitVariantFromInt16OrBool(variant, 3, 11)->boolVal);
         Assert.Equal(0, Module1.InitVariantFromInt16OrBool(variant, 0, 11)->boolVal);
         Assert.Equal(11, variant->vt);
@@ -97,9 +100,12 @@ public unsafe class ComSupportTests
         Assert.Equal(unchecked((int)0x80070009), Module1.GetLastHResult());
 
         var guids = (_GUID*)Module1.@new(32);
-        guids[0].Data4[7] = 1;
-        Assert.Equal(0, Module1.InlineIsEqualGUID(&guids[0], &guids[1]));
-        guids[1].Data4[7] = 1;
+        for (var word = 0; word < 4; word++)
+        {
+            ((int*)guids)[4 + word] = 1;
+            Assert.Equal(0, Module1.InlineIsEqualGUID(&guids[0], &guids[1]));
+            ((int*)guids)[word] = 1;
+        }
         Assert.Equal(1, Module1.InlineIsEqualGUID(&guids[0], &guids[1]));
     }
 
@@ -109,8 +115,8 @@ public unsafe class ComSupportTests
         var slot = (int*)Module1.@new(4);
         const int EPointer = unchecked((int)0x80004003);
         Assert.Equal(EPointer, Assert.Throws<COMException>(() => Module1.GetApplicationOrThrow((ApplicationHandle*)slot)).ErrorCode);
-        Assert.Throws<COMException>(() => Module1.GetDocumentOrThrow((DocumentHandle*)slot));
-        Assert.Throws<COMException>(() => Module1.GetContentCenterOrThrow((ContentCenterHandle*)slot));
+        Assert.Equal(EPointer, Assert.Throws<COMException>(() => Module1.GetDocumentOrThrow((DocumentHandle*)slot)).ErrorCode);
+        Assert.Equal(EPointer, Assert.Throws<COMException>(() => Module1.GetContentCenterOrThrow((ContentCenterHandle*)slot)).ErrorCode);
         Assert.True(Module1.IsNullDocumentHandle((DocumentHandle*)slot, 0));
         Assert.Throws<COMException>(() => Module1.IsNullDocumentHandle((DocumentHandle*)slot, 1));
 

@@ -24,6 +24,7 @@ public unsafe class StringSetTests
         b->_Left = head->_Left = a;
         b->_Right = head->_Right = c;
         a->_Parent = c->_Parent = b;
+        b->_Color = 1;
         head->_Parent = b;
         var set = (StringTreeSet*)Module1.@new((uint)sizeof(StringTreeSet));
         set->_Myhead = head;
@@ -58,6 +59,7 @@ public unsafe class StringSetTests
         Assert.Throws<ArgumentException>(() => Module1.AdvanceStringIterator(iterators));
         Module1.GetStringTreeBegin(NewSet(), iterators + 2);
         Assert.Throws<ArgumentException>(() => Module1.StringTreeIteratorEquals((StringTreeSet.const_iterator*)iterators, (StringTreeSet.const_iterator*)(iterators + 2)));
+        Assert.Throws<ArgumentException>(() => Module1.WideTreeIteratorEquals((WideTreeSet.const_iterator*)iterators, (WideTreeSet.const_iterator*)(iterators + 2)));
     }
 
     [Fact]
@@ -67,7 +69,7 @@ public unsafe class StringSetTests
         var head = set->_Myhead;
         var root = *Module1.GetStringTreeHeadSlot(set);
         Assert.True(*Module1.GetStringNodeLeftPtr(root) == head->_Left && *Module1.GetStringNodeRightPtr(root) == head->_Right);
-        Assert.True(*Module1.GetStringNodeParentPtr(root) == head && *Module1.GetStringNodeIsNilPtr(head) == 1 && *Module1.GetStringNodeColorPtr(root) == 0);
+        Assert.True(*Module1.GetStringNodeParentPtr(root) == head && *Module1.GetStringNodeIsNilPtr(head) == 1 && *Module1.GetStringNodeColorPtr(root) == 1);
         Assert.True(Module1.CompareStringLess(null, Module1.GetStringNodeValue(head->_Left), Module1.GetStringHolderValue((StringHolder*)&root->_Myval)));
         Assert.False(Module1.CompareStringLess(null, Module1.GetStringNodeValue(root), Module1.GetStringStorageValue(&root->_Myval)));
         Assert.False(Module1.CompareStringLess(null, Module1.GetStringNodeValue(head->_Right), Module1.GetStringNodeValue(root)));
@@ -97,13 +99,14 @@ public unsafe class StringSetTests
         var head = set->_Myhead;
         var root = *Module1.GetWideTreeHeadSlot(set);
         var leftmost = *Module1.GetWideNodeLeftPtr(head);
+        var leftmostValue = leftmost->_Myval.m_pszData;
         Assert.True(*Module1.GetWideNodeRightPtr(root) == head->_Right && *Module1.GetWideNodeParentPtr(root) == head);
-        Assert.True(*Module1.GetWideNodeIsNilPtr(head) == 1 && *Module1.GetWideNodeColorPtr(root) == 0);
+        Assert.True(*Module1.GetWideNodeIsNilPtr(head) == 1 && *Module1.GetWideNodeColorPtr(root) == 1);
         Module1.DestroyWideNodeValue(null, head);
         Assert.True(head->_Myval.m_pszData == null);
         Module1.DestroyWideTreeSubtree(set, root);
-        // The leftmost node is freed last.
-        Assert.True(Module1.@new((uint)sizeof(WideTreeTraits._Node)) == leftmost);
+        // The heap hands a freed block out again first: the leftmost node and its string go last.
+        Assert.True(Module1.@new((uint)sizeof(WideTreeTraits._Node)) == leftmost && Module1.@new(4) == leftmostValue);
         Module1.DeallocateWideNode(null, head, 1);
         Assert.True(Module1.@new((uint)sizeof(WideTreeTraits._Node)) == head);
     }
@@ -155,18 +158,28 @@ public unsafe class VectorAndSlotTests
         Module1.FreeVectorStorage(ep);
         Assert.Equal(0u, Module1.GetElCount((PointerEl*)vector));
         Assert.Throws<ArgumentException>(() => Module1.GetElementPointer(ep, 0));
+        var empty = Vector(0);
+        Module1.VectorBeginIterator((VectorEp*)empty, (std.dp*)iterators);
+        Module1.VectorEndIterator((VectorEp*)empty, (std.dp*)iterators);
+        Module1.FbBeginIterator((VectorFb*)empty, (std.dq*)iterators);
+        Module1.FbEndIterator((VectorFb*)empty, (std.dq*)iterators);
+
+        // The last two only reset the slots; the others free the storage, which the heap hands
+        // out again first.
         Action<IntPtr>[] clears =
         {
-            v => Module1.ClearFbState((VectorFb*)v), v => Module1.FreeElBuffer((PointerEl*)v), v => Module1.ClearEyState((HandleVectorEy*)v),
-            v => Module1.InitVectorState((VectorEp*)v), v => Module1.InitFbState((VectorFb*)v),
+            v => Module1.FreeVectorStorage((VectorEp*)v), v => Module1.ClearFbState((VectorFb*)v), v => Module1.FreeElBuffer((PointerEl*)v),
+            v => Module1.ClearEyState((HandleVectorEy*)v), v => Module1.InitVectorState((VectorEp*)v), v => Module1.InitFbState((VectorFb*)v),
         };
         foreach (var clear in clears)
         {
             var other = Vector(2);
-            ((int*)other[1])[0] = Native.Handle("x");
-            ((int*)other[1])[1] = 0;
+            var storage = other[1];
+            ((int*)storage)[0] = Native.Handle("x");
+            ((int*)storage)[1] = 0;
             clear((IntPtr)other);
             Assert.Equal(new[] { 0, 0, 0 }, new[] { other[1], other[2], other[3] });
+            Assert.Equal(clear == clears[4] || clear == clears[5], (int)Module1.@new(8) != storage);
         }
     }
 

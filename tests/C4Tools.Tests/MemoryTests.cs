@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
 using Xunit;
@@ -23,11 +24,13 @@ public unsafe class RegistryAndParsingTests
 
         Module1.CloseRegKey(regKey);
         Assert.True(regKey->m_hKey == null);
+        Assert.Throws<ObjectDisposedException>(() => key.GetValue("Path"));
         Assert.Equal(0, Module1.CloseRegKeyWithResult(regKey));
         Assert.Equal(6, Module1.SetRegistryStringValue(regKey, path, value, 1));
         Assert.Throws<COMException>(() => Module1.SetRegistryStringValue(regKey, path, null, 1));
         regKey->m_hKey = (void*)Native.Handle(Registry.CurrentUser.OpenSubKey("Software"));
         Assert.Equal(0, Module1.CloseRegKeyWithResult(regKey));
+        Assert.True(regKey->m_hKey == null);
     }
 
     [Fact]
@@ -38,9 +41,10 @@ public unsafe class RegistryAndParsingTests
         Assert.Equal(1000, buffer->m_nMax);
         Assert.True(buffer->m_pchData != null && *buffer->m_pchData == '\0' && buffer->m_nLength == 0);
         Module1.FreeParseBuffer(buffer);
+        Assert.True(Module1.@new(2000) == buffer->m_pchData);
         Assert.Equal(200, Module1.InitParseBuffer(buffer, 200)->m_nMax);
 
-        Assert.Equal(new byte[] { 10, 10, 7, 0 }, new[] { Module1.HexDigitToValue('A'), Module1.HexDigitToValue('a'), Module1.HexDigitToValue('7'), Module1.HexDigitToValue('g') });
+        Assert.Equal(new byte[] { 10, 10, 15, 7, 0 }, "Aaf7g".Select(Module1.HexDigitToValue));
         fixed (char* text = "ab\U0001F600c")
         {
             Assert.True(Module1.FindWideChar(text, 'c') == text + 4);
@@ -84,7 +88,7 @@ public unsafe class MemoryAndBufferTests
         var text = Native.Chars("hello");
         Assert.True(Module1.CopyWideStringChecked(dest, 10, text));
         Assert.Equal("hello", new string(dest));
-        Assert.False(Module1.CopyWideStringChecked(dest, 3, text));
+        Assert.False(Module1.CopyWideStringChecked(dest, 5, text));
         Assert.Equal("", new string(dest));
 
         Module1.CopyMemorySafe(dest, 20, text, 10);
@@ -99,20 +103,19 @@ public unsafe class MemoryAndBufferTests
         var wide = (WideStringBufferBa*)Module1.@new((uint)sizeof(WideStringBufferBa));
         var narrow = (WideStringBufferBb*)Module1.@new((uint)sizeof(WideStringBufferBb));
         var bytes = (ByteBufferBc*)Module1.@new((uint)sizeof(ByteBufferBc));
-        var inline = new[] { (long)Module1.AllocateWideBuffer(wide, 500), (long)Module1.AllocateNarrowBuffer(narrow, 100), (long)Module1.AllocateByteBuffer(bytes, 256) };
+        var inline = new[] { (long)Module1.AllocateWideBuffer(wide, 512), (long)Module1.AllocateNarrowBuffer(narrow, 128), (long)Module1.AllocateByteBuffer(bytes, 256) };
         Assert.Equal(new[] { (long)wide + 4, (long)narrow + 4, (long)bytes + 4 }, inline);
         Module1.ReleaseWideBufferIfHeap(wide);
         Module1.ReleaseNarrowBufferIfHeap(narrow);
         Module1.ReleaseByteBufferIfHeap(bytes);
 
-        var heap = (long)Module1.AllocateWideBuffer(wide, 600);
-        Assert.NotEqual((long)wide + 4, heap);
+        // The heap hands a freed block out again first, so reuse shows that it was freed.
+        var heap = new[] { (long)Module1.AllocateWideBuffer(wide, 600), (long)Module1.AllocateNarrowBuffer(narrow, 200), (long)Module1.AllocateByteBuffer(bytes, 257) };
+        Assert.DoesNotContain(heap, inline.Contains);
         Module1.ReleaseWideBufferIfHeap(wide);
-        Assert.Equal(heap, (long)Module1.@new(1200));
-        Assert.NotEqual((long)narrow + 4, (long)Module1.AllocateNarrowBuffer(narrow, 200));
-        Assert.NotEqual((long)bytes + 4, (long)Module1.AllocateByteBuffer(bytes, 257));
         Module1.ReleaseNarrowBufferIfHeap(narrow);
         Module1.ReleaseByteBufferIfHeap(bytes);
+        Assert.Equal(heap.Reverse(), new[] { (long)Module1.@new(257), (long)Module1.@new(400), (long)Module1.@new(1200) });
         Assert.Throws<COMException>(() => Module1.AllocateWideBuffer(wide, 0x80000000u));
     }
 
@@ -125,13 +128,17 @@ public unsafe class MemoryAndBufferTests
         Assert.Equal(1, Module1.GrowKeyValueTable(table, &key2, &value2));
 
         var slots = (int*)table;
+        var arrays = new[] { slots[1], slots[0] };
         Assert.Equal(new[] { 1, 3, 2, 4, 2 }, new[] { ((int*)slots[0])[0], ((int*)slots[0])[1], ((int*)slots[1])[0], ((int*)slots[1])[1], slots[2] });
         Module1.ReleaseKeyValueBuffers(table);
         Assert.Equal(new[] { 0, 0, 0 }, new[] { slots[0], slots[1], slots[2] });
+        // The heap hands a freed block out again first, so reuse shows that it was freed.
+        Assert.Equal(arrays, new[] { (int)Module1.@new(8), (int)Module1.@new(8) });
 
         var block = (ATL.az*)Module1.@new((uint)sizeof(ATL.az));
-        *(int*)block = (int)Module1.@new(16);
+        var buffer = (int)Module1.@new(16);
+        *(int*)block = buffer;
         Module1.ReleaseBlockBuffer(block);
-        Assert.Equal(0, *(int*)block);
+        Assert.Equal(new[] { 0, buffer }, new[] { *(int*)block, (int)Module1.@new(16) });
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using System.Xml;
 using Connectivity.Library.Common.ContentCenter.Objects.ContentPackage;
 using Xunit;
@@ -78,6 +79,7 @@ public unsafe class PackageContentTests
         Assert.Equal("<P v=\"2\" />", Native.Xml(user, "FamilyParamDelta"));
         Assert.Null(Native.Xml(user, "FamilyResDelta"));
         Assert.Null(Native.Xml(user, "FamilyDelta"));
+        Assert.True(Module1.HasFamilyDeltas(user));
 
         Assert.False(Module1.RegenerateDeltas(Native.NewTool(), source, Native.Family(id, "FamilyParams", "1", "<P v=\"1\"/>")));
         Assert.False(Module1.HasFamilyDeltas(source));
@@ -89,16 +91,17 @@ public unsafe class PackageContentTests
     {
         var restore = (C4RestoreDeltas*)Module1.@new((uint)sizeof(C4RestoreDeltas));
         string[] slots = { "Parameter", "Type", "DataType", "Length", "Angle", "Text", "Integer", "Boolean", "Area" };
+        string Parameter(string type) => "<Parameter><DataType Type=\"" + type + "\" /></Parameter>";
+        var accepted = string.Concat(slots.Skip(3).Select(Parameter));
         for (var i = 0; i < slots.Length; i++)
         {
             *(int*)((long)restore + 32 + 4 * i) = Native.Handle(slots[i]);
         }
-        var package = Native.Family(Guid.NewGuid(), "FamParamsDataType", "0", "<Params xmlns=\"urn:p\"><Parameter n=\"1\"><DataType Type=\"Length\"/></Parameter>"
-            + "<Parameter n=\"2\"><DataType Type=\"Mass\"/></Parameter><Parameter n=\"3\"/><Other/><Parameter n=\"4\"><DataType Type=\"Area\"/></Parameter></Params>");
+        var package = Native.Family(Guid.NewGuid(), "FamParamsDataType", "0",
+            "<Params xmlns=\"urn:p\">" + accepted + Parameter("Mass") + "<Parameter n=\"3\"/><Other/></Params>");
 
         Module1.StripUnmatchedParameters(restore, package.Objects[0].ObjectTypes[0]);
 
-        Assert.Equal("<Params><Parameter n=\"1\"><DataType Type=\"Length\" /></Parameter><Parameter n=\"3\" />"
-            + "<Parameter n=\"4\"><DataType Type=\"Area\" /></Parameter></Params>", Native.Xml(package, "FamParamsDataType"));
+        Assert.Equal("<Params>" + accepted + "<Parameter n=\"3\" /></Params>", Native.Xml(package, "FamParamsDataType"));
     }
 }

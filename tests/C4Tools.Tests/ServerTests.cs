@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using CCServerProxies.Content;
+using Connectivity.Library.Common.ContentCenter.Objects;
 using Xunit;
 
 public unsafe class DerivedFamilyLinkTests
@@ -67,6 +68,8 @@ public unsafe class DerivedFamilyLinkTests
         Assert.True(Module1.IsFamilyRevisionChanged(tool, Native.Str(Guid.NewGuid().ToString()), properties, null));
         Native.Publish(source, Native.Family(family, "FamilyParams", "1", "<P v=\"2\"/>"));
         Assert.True(Module1.IsFamilyRevisionChanged(tool, sourceLibrary, properties, null));
+        ContentServiceMethods.UpdateDerivedFamilyLink(new SignInUtil("u").GetSecurityContext(), user.InternalName, family.ToString(), 1, Guid.Empty.ToString(), false);
+        Assert.False(Module1.IsFamilyRevisionChanged(tool, sourceLibrary, properties, null));
 
         Module1.DeleteDerivedFamilyLink(tool, Native.Str(user.LibraryGuid.ToString()), Native.Str(family.ToString()));
         Assert.Null(Link());

@@ -26,15 +26,19 @@ public unsafe class ToolStateTests
     public void LabelsAreMadeOnceThenCached()
     {
         var tool = Native.NewTool();
-        Assert.Equal(new[] { "Category", "FamilyStrings", "xml:lang", "Categories", "DomainName" }, new[]
+        Func<string[]> labels = () => new[]
         {
             Module1.GetCategoryLabel(tool), Module1.GetFamilyStringsLabel(tool), Module1.GetXmlLangLabel(tool),
             Module1.GetCategoriesLabel(tool), Module1.GetDomainNameLabel(tool),
-        });
+        };
+        Assert.Equal(new[] { "Category", "FamilyStrings", "xml:lang", "Categories", "DomainName" }, labels());
 
-        var slot = GCHandle.FromIntPtr((IntPtr)(*(int*)((long)tool + 0x4C)));
-        slot.Target = "cached";
-        Assert.Equal("cached", Module1.GetFamilyStringsLabel(tool));
+        for (var offset = 0x48; offset <= 0x58; offset += 4)
+        {
+            var slot = GCHandle.FromIntPtr((IntPtr)(*(int*)((long)tool + offset)));
+            slot.Target = "cached";
+        }
+        Assert.All(labels(), label => Assert.Equal("cached", label));
         Assert.Equal("tester", Module1.GetSignInUtilFromHandle(tool).GetSecurityContext().UserName);
     }
 
