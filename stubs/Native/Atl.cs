@@ -118,16 +118,10 @@ internal partial class Module1
         *slot = (int)block;
     }
 
+    // A null handle or one that holds no key is bad; Mono cannot check a stale handle value.
     private static unsafe RegistryKey KeyOf(void* hKey)
     {
-        try
-        {
-            return hKey == null ? null : GCHandle.FromIntPtr((nint)hKey).Target as RegistryKey;
-        }
-        catch (InvalidOperationException)
-        {
-            return null;
-        }
+        return hKey == null ? null : GCHandle.FromIntPtr((nint)hKey).Target as RegistryKey;
     }
 
     /// <summary>

@@ -13,7 +13,7 @@ internal partial class Module1
     private static unsafe byte* heapEnd;
     private static readonly IntPtr[] heapFreeLists = new IntPtr[HeapClasses];
 
-    [DllImport("libc", SetLastError = true)]
+    [DllImport("libc")]
     private static extern IntPtr mmap(IntPtr addr, UIntPtr length, int prot, int flags, int fd, IntPtr offset);
 
     [DllImport("libc")]
