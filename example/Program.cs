@@ -8,7 +8,7 @@ using Connectivity.Library.Common.ContentCenter.Objects.ContentPackage;
 
 /// <summary>
 /// Does the caller's part once: seeds the content-server stand-in, lays out a C4UpdateTool in
-/// native memory and runs the derived-link, package, package-content and backup-name jobs on it.
+/// native memory and runs the derived-link, package, package-content and backup-name calls on it.
 /// </summary>
 internal static unsafe class Program
 {

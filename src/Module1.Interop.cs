@@ -83,7 +83,7 @@ internal partial class Module1
         {
             _invalid_parameter_noinfo();
         }
-        return (left->_Ptr == _Right->_Ptr) ? true : false;
+        return left->_Ptr == _Right->_Ptr;
     }
     internal static unsafe bool WideTreeIteratorEquals(
       WideTreeSet.const_iterator* left,
@@ -94,7 +94,7 @@ internal partial class Module1
         {
             _invalid_parameter_noinfo();
         }
-        return (left->_Ptr == _Right->_Ptr) ? true : false;
+        return left->_Ptr == _Right->_Ptr;
     }
     internal static unsafe void DestroyStringStorage(StringStorage* storage)
     {
@@ -109,7 +109,7 @@ internal partial class Module1
       NativeBlock* _Left,
       NativeBlock* _Right)
     {
-        return (CompareStrings(_Left, GetStringChars((StringData*)_Right)) < 0) ? true : false;
+        return CompareStrings(_Left, GetStringChars((StringData*)_Right)) < 0;
     }
     internal static unsafe NativeBlock* GetStringNodeValue(StringTreeTraits._Node* _Pnode)
     {
@@ -873,11 +873,11 @@ internal partial class Module1
         bool result;
         try
         {
-            ServiceHost* serviceHost = (ServiceHost*)((long)tool + 104);
-            CCServerProxies.Content.DerivedFamilyLink derivedFamilyLink = CCServerProxies.Content.ContentServiceMethods.GetDerivedFamilyLink(GetSignInUtil(serviceHost).GetAnonymousSecurityContext(), ResolveLibraryId(tool, GetFamilyLibraryLocation(userFamily)), familyKey);
+            SignInHandle* signInHandle = (SignInHandle*)((long)tool + 104);
+            CCServerProxies.Content.DerivedFamilyLink derivedFamilyLink = CCServerProxies.Content.ContentServiceMethods.GetDerivedFamilyLink(GetSignInUtil(signInHandle).GetAnonymousSecurityContext(), ResolveLibraryId(tool, GetFamilyLibraryLocation(userFamily)), familyKey);
             if (derivedFamilyLink != null && derivedFamilyLink.Active && derivedFamilyLink.SrcRevisionIdSpecified)
             {
-                Guid sourceVersion = CCServerProxies.Content.ContentServiceMethods.GetObjectVersion(GetSignInUtil(serviceHost).GetAnonymousSecurityContext(), ResolveLibraryId(tool, sourceLib), familyGuid, "http://www.autodesk.com/msd/plm/schema/library", "Family");
+                Guid sourceVersion = CCServerProxies.Content.ContentServiceMethods.GetObjectVersion(GetSignInUtil(signInHandle).GetAnonymousSecurityContext(), ResolveLibraryId(tool, sourceLib), familyGuid, "http://www.autodesk.com/msd/plm/schema/library", "Family");
                 result = sourceVersion.CompareTo(derivedFamilyLink.SrcRevisionId) != 0;
             }
             else

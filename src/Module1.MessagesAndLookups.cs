@@ -110,7 +110,7 @@ internal partial class Module1
     /// libraries, which then fills the table. Null for a library the server does not know or a key
     /// that is not a GUID.
     /// </summary>
-    internal static unsafe string aix(SignInUtil signIn, NativeBlock* libraryGuid, std.eg* table, long partitionId)
+    internal static unsafe string FindLibraryInternalName(SignInUtil signIn, NativeBlock* libraryGuid, std.LibraryIdMap* table, long partitionId)
     {
         if (!Guid.TryParse(new string(GetStringChars((StringData*)libraryGuid)), out Guid guid))
         {
@@ -131,7 +131,7 @@ internal partial class Module1
     /// <summary>
     /// The library's numeric id; 0 when the library is unknown.
     /// </summary>
-    internal static unsafe int aiy(C4UpdateTool* tool, NativeBlock* library)
+    internal static unsafe int GetLibraryNumericId(C4UpdateTool* tool, NativeBlock* library)
     {
         var info = GetLibraryInfo(tool, library);
         return info == null ? 0 : info.LibraryId;
@@ -140,9 +140,9 @@ internal partial class Module1
     /// <summary>
     /// The family's flags from the map at tool+132; 0 when it has none.
     /// </summary>
-    internal static unsafe uint aim(C4UpdateTool* tool, NativeBlock* famId)
+    internal static unsafe uint GetFamilyFlags(C4UpdateTool* tool, NativeBlock* famId)
     {
-        var flags = MapOf<nint>((std.au*)((long)tool + 132), false);
+        var flags = MapOf<nint>((std.FamilyFlagsMap*)((long)tool + 132), false);
         if (flags == null || !flags.TryGetValue(new string(GetStringChars((StringData*)famId)), out nint value))
         {
             return 0;

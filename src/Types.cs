@@ -2,7 +2,7 @@ using System.Runtime.InteropServices;
 
 /// <summary>
 /// The update tool: label GCHandle slots at 0x48..0x58, the SignInUtil handle at 104, the family
-/// flags map (std.au) at 132, the delta logger pointer at 172, the library table (std.eg) at 176
+/// flags map (std.FamilyFlagsMap) at 132, the delta logger pointer at 172, the library table (std.LibraryIdMap) at 176
 /// and the association GUID string handle at 192.
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 196)]
@@ -56,7 +56,7 @@ internal struct IntPtrSlot
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 4)]
-internal struct ServiceHost
+internal struct SignInHandle
 {
 }
 

@@ -1,6 +1,6 @@
 // Stand-in for ATL's types (CComBSTR, CComCriticalSection, CRegKey, the registrar's parse buffer,
-// the simple key/value table and CTempBuffer) and for the Windows critical section and registry
-// calls. An HKEY is a GCHandle to a Microsoft.Win32.RegistryKey, so Mono's registry does the work.
+// CSimpleMap, CHeapPtr and CTempBuffer) and for the Windows critical section and registry calls.
+// An HKEY is a GCHandle to a Microsoft.Win32.RegistryKey, so Mono's registry does the work.
 using System;
 using System.Runtime.InteropServices;
 using Microsoft.Win32;
@@ -16,20 +16,23 @@ internal struct _RTL_CRITICAL_SECTION
 }
 
 /// <summary>
-/// CTempBuffer: a pointer slot, then 1024 inline bytes.
+/// CTempBuffers of wide characters: a pointer slot, then 1024 inline bytes (256 for the small one).
 /// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 1028)]
-internal struct WideStringBufferBa
+internal struct WideTempBuffer
 {
 }
 
 [StructLayout(LayoutKind.Sequential, Size = 260)]
-internal struct WideStringBufferBb
+internal struct SmallWideTempBuffer
 {
 }
 
+/// <summary>
+/// A CTempBuffer of bytes: a pointer slot, then 256 inline bytes.
+/// </summary>
 [StructLayout(LayoutKind.Sequential, Size = 260)]
-internal struct ByteBufferBc
+internal struct ByteTempBuffer
 {
 }
 
@@ -64,16 +67,16 @@ namespace ATL
     /// The key array at +0, the value array at +4 and the count at +8, with 4-byte entries.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct ax
+    internal struct CSimpleMap
     {
         [StructLayout(LayoutKind.Sequential, Size = 4)]
-        internal struct ay
+        internal struct Wrapper
         {
         }
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 4)]
-    internal struct az
+    internal struct CHeapPtr
     {
     }
 }
@@ -86,24 +89,17 @@ internal partial class Module1
         section->LockCount = -1;
     }
 
-    /// <summary>
-    /// The placement delete that pairs with a placement new: nothing to free.
-    /// </summary>
-    internal static unsafe void NoOpWithChars(ATL.ax.ay* place, char** pointer)
-    {
-    }
-
-    internal static unsafe void AllocateWideBuffer2(WideStringBufferBa* buffer, uint bytes)
+    internal static unsafe void AllocateWideHeapBuffer(WideTempBuffer* buffer, uint bytes)
     {
         AllocateHeapBuffer((int*)buffer, bytes);
     }
 
-    internal static unsafe void AllocateWideBufferB(WideStringBufferBb* buffer, uint bytes)
+    internal static unsafe void AllocateSmallWideHeapBuffer(SmallWideTempBuffer* buffer, uint bytes)
     {
         AllocateHeapBuffer((int*)buffer, bytes);
     }
 
-    internal static unsafe void AllocateByteBuffer2(ByteBufferBc* buffer, uint bytes)
+    internal static unsafe void AllocateByteHeapBuffer(ByteTempBuffer* buffer, uint bytes)
     {
         AllocateHeapBuffer((int*)buffer, bytes);
     }

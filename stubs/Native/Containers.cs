@@ -226,7 +226,7 @@ namespace std
     /// Map from a family id string to a 4-byte value.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct au
+    internal struct FamilyFlagsMap
     {
     }
 
@@ -234,7 +234,7 @@ namespace std
     /// Map from a library key to an internal library id string.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, Size = 12)]
-    internal struct eg
+    internal struct LibraryIdMap
     {
     }
 }
@@ -315,7 +315,7 @@ internal partial class Module1
     /// <summary>
     /// The successor on TreeSetDr's 4-byte-slot nodes.
     /// </summary>
-    internal static unsafe void asr(TreeSetDr.const_iterator* iterator)
+    internal static unsafe void IncrementDrIterator(TreeSetDr.const_iterator* iterator)
     {
         var node = *(int*)((long)iterator + 4);
         if (*(sbyte*)(node + 17) != 0)
@@ -343,7 +343,7 @@ internal partial class Module1
         *(int*)((long)iterator + 4) = node;
     }
 
-    internal static unsafe void apk(VectorFb* vector)
+    internal static unsafe void FreeFbStorage(VectorFb* vector)
     {
         free(*(int*)((long)vector + 4));
         *(int*)((long)vector + 4) = 0;
@@ -363,7 +363,7 @@ internal partial class Module1
                 GCHandle.FromIntPtr((nint)(*(int*)element)).Free();
             }
         }
-        apk((VectorFb*)vector);
+        FreeFbStorage((VectorFb*)vector);
     }
 
     /// <summary>
@@ -387,7 +387,7 @@ internal partial class Module1
     /// <summary>
     /// A stable pointer to the key's value; a new key gets 0.
     /// </summary>
-    internal static unsafe int* acf(std.au* map, NativeBlock* key)
+    internal static unsafe int* GetFamilyFlagsSlot(std.FamilyFlagsMap* map, NativeBlock* key)
     {
         var values = MapOf<nint>(map, true);
         var name = new string(GetStringChars((StringData*)key));

@@ -127,11 +127,6 @@ internal partial class Module1
         free((nint)pointer);
     }
 
-    internal static unsafe void bct(int pointer)
-    {
-        free(pointer);
-    }
-
     internal static unsafe void* CoTaskMemAlloc(uint size)
     {
         return @new(size);

@@ -68,7 +68,7 @@ internal partial class Module1
         return emptyString;
     }
 
-    internal static unsafe bool bby(StringData* str)
+    internal static unsafe bool IsStringEmpty(StringData* str)
     {
         return lstrlenW(str->m_pszData) == 0;
     }

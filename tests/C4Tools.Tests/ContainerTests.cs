@@ -248,8 +248,8 @@ public unsafe class VectorAndSlotTests
         Assert.Equal(0, *(int*)slot);
 
         *(int*)slot = Native.Handle(new SignInUtil("u"));
-        Assert.Equal("u", Module1.GetSignInUtil((ServiceHost*)slot).GetSecurityContext().UserName);
-        Module1.FreeSignInHandle((ServiceHost*)slot);
+        Assert.Equal("u", Module1.GetSignInUtil((SignInHandle*)slot).GetSecurityContext().UserName);
+        Module1.FreeSignInHandle((SignInHandle*)slot);
         Assert.Equal(0, *(int*)slot);
         *(int*)slot = Native.Handle(1);
         Module1.FreeGenericHandle((GenericHandle*)slot);

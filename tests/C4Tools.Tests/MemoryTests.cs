@@ -100,20 +100,20 @@ public unsafe class MemoryAndBufferTests
     [Fact]
     public void TempBuffersStayInlineUpToTheirLimit()
     {
-        var wide = (WideStringBufferBa*)Module1.@new((uint)sizeof(WideStringBufferBa));
-        var narrow = (WideStringBufferBb*)Module1.@new((uint)sizeof(WideStringBufferBb));
-        var bytes = (ByteBufferBc*)Module1.@new((uint)sizeof(ByteBufferBc));
-        var inline = new[] { (long)Module1.AllocateWideBuffer(wide, 512), (long)Module1.AllocateNarrowBuffer(narrow, 128), (long)Module1.AllocateByteBuffer(bytes, 256) };
-        Assert.Equal(new[] { (long)wide + 4, (long)narrow + 4, (long)bytes + 4 }, inline);
+        var wide = (WideTempBuffer*)Module1.@new((uint)sizeof(WideTempBuffer));
+        var smallWide = (SmallWideTempBuffer*)Module1.@new((uint)sizeof(SmallWideTempBuffer));
+        var bytes = (ByteTempBuffer*)Module1.@new((uint)sizeof(ByteTempBuffer));
+        var inline = new[] { (long)Module1.AllocateWideBuffer(wide, 512), (long)Module1.AllocateSmallWideBuffer(smallWide, 128), (long)Module1.AllocateByteBuffer(bytes, 256) };
+        Assert.Equal(new[] { (long)wide + 4, (long)smallWide + 4, (long)bytes + 4 }, inline);
         Module1.ReleaseWideBufferIfHeap(wide);
-        Module1.ReleaseNarrowBufferIfHeap(narrow);
+        Module1.ReleaseSmallWideBufferIfHeap(smallWide);
         Module1.ReleaseByteBufferIfHeap(bytes);
 
         // The heap hands a freed block out again first, so reuse shows that it was freed.
-        var heap = new[] { (long)Module1.AllocateWideBuffer(wide, 600), (long)Module1.AllocateNarrowBuffer(narrow, 200), (long)Module1.AllocateByteBuffer(bytes, 257) };
+        var heap = new[] { (long)Module1.AllocateWideBuffer(wide, 600), (long)Module1.AllocateSmallWideBuffer(smallWide, 200), (long)Module1.AllocateByteBuffer(bytes, 257) };
         Assert.DoesNotContain(heap, inline.Contains);
         Module1.ReleaseWideBufferIfHeap(wide);
-        Module1.ReleaseNarrowBufferIfHeap(narrow);
+        Module1.ReleaseSmallWideBufferIfHeap(smallWide);
         Module1.ReleaseByteBufferIfHeap(bytes);
         Assert.Equal(heap.Reverse(), new[] { (long)Module1.@new(257), (long)Module1.@new(400), (long)Module1.@new(1200) });
         Assert.Throws<COMException>(() => Module1.AllocateWideBuffer(wide, 0x80000000u));
@@ -122,7 +122,7 @@ public unsafe class MemoryAndBufferTests
     [Fact]
     public void KeyValueTableGrowsByOnePair()
     {
-        var table = (ATL.ax*)Module1.@new((uint)sizeof(ATL.ax));
+        var table = (ATL.CSimpleMap*)Module1.@new((uint)sizeof(ATL.CSimpleMap));
         char* key1 = (char*)1, value1 = (char*)2, key2 = (char*)3, value2 = (char*)4;
         Assert.Equal(1, Module1.GrowKeyValueTable(table, &key1, &value1));
         Assert.Equal(1, Module1.GrowKeyValueTable(table, &key2, &value2));
@@ -135,7 +135,7 @@ public unsafe class MemoryAndBufferTests
         // The heap hands a freed block out again first, so reuse shows that it was freed.
         Assert.Equal(arrays, new[] { (int)Module1.@new(8), (int)Module1.@new(8) });
 
-        var block = (ATL.az*)Module1.@new((uint)sizeof(ATL.az));
+        var block = (ATL.CHeapPtr*)Module1.@new((uint)sizeof(ATL.CHeapPtr));
         var buffer = (int)Module1.@new(16);
         *(int*)block = buffer;
         Module1.ReleaseBlockBuffer(block);

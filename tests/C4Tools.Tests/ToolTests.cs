@@ -9,17 +9,17 @@ public unsafe class ToolStateTests
     public void ClearingTheFamilyFlagKeepsTheOtherBits()
     {
         var tool = Native.NewTool();
-        var flags = (std.au*)((long)tool + 132);
-        *Module1.acf(flags, Native.Str("F1")) = 7;
-        *Module1.acf(flags, Native.Str("F2")) = 3;
+        var flags = (std.FamilyFlagsMap*)((long)tool + 132);
+        *Module1.GetFamilyFlagsSlot(flags, Native.Str("F1")) = 7;
+        *Module1.GetFamilyFlagsSlot(flags, Native.Str("F2")) = 3;
 
         Module1.ClearFamilyFlag(tool, Native.Str("F1"));
         Module1.ClearFamilyFlag(tool, Native.Str("F2"));
         Module1.ClearFamilyFlag(tool, Native.Str("F3"));
 
-        Assert.Equal(3u, Module1.aim(tool, Native.Str("F1")));
-        Assert.Equal(3u, Module1.aim(tool, Native.Str("F2")));
-        Assert.Equal(0u, Module1.aim(tool, Native.Str("F3")));
+        Assert.Equal(3u, Module1.GetFamilyFlags(tool, Native.Str("F1")));
+        Assert.Equal(3u, Module1.GetFamilyFlags(tool, Native.Str("F2")));
+        Assert.Equal(0u, Module1.GetFamilyFlags(tool, Native.Str("F3")));
     }
 
     [Fact]
