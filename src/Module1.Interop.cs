@@ -154,7 +154,7 @@ internal partial class Module1
     {
         return (NativeBlock*)_Val;
     }
-    internal static unsafe void DeallocateStringNode(StringTreeAllocator* allocator, StringTreeTraits._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateStringNode(StringTreeAllocator* allocator, StringTreeTraits._Node* _Ptr, uint count)
     {
         delete(_Ptr);
     }
@@ -178,7 +178,7 @@ internal partial class Module1
     {
         return (NativeBlock*)_Val;
     }
-    internal static unsafe void DeallocateWideNode(WideTreeAllocator* allocator, WideTreeTraits._Node* _Ptr, uint __unnamed001)
+    internal static unsafe void DeallocateWideNode(WideTreeAllocator* allocator, WideTreeTraits._Node* _Ptr, uint count)
     {
         delete(_Ptr);
     }
@@ -743,8 +743,7 @@ internal partial class Module1
     /// </summary>
     internal static unsafe Connectivity.Library.Common.ContentCenter.Objects.SignInUtil GetSignInUtilFromHandle(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 104));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 104));
         return (Connectivity.Library.Common.ContentCenter.Objects.SignInUtil)handle.Target;
     }
     internal static unsafe char* GetBackupPath(C4TemplateBackup* backup)
@@ -757,16 +756,11 @@ internal partial class Module1
     /// </summary>
     internal static unsafe bool HasCategoryParameters(C4NetCatWrapper* networkCategory)
     {
-        var handlePointer = new IntPtr(*(int*)networkCategory);
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)networkCategory);
         if (handle.Target != null)
         {
-            handlePointer = new IntPtr(*(int*)networkCategory);
-            handle = (GCHandle)handlePointer;
             if (((CCServerProxies.Content.Category)handle.Target).CategoryParameter != null)
             {
-                handlePointer = new IntPtr(*(int*)networkCategory);
-                handle = (GCHandle)handlePointer;
                 return ((CCServerProxies.Content.Category)handle.Target).CategoryParameter.Length > 0;
             }
         }
@@ -781,16 +775,11 @@ internal partial class Module1
       C4NetCatWrapper* networkCategory,
       ValueType guid)
     {
-        var handlePointer = new IntPtr(*(int*)networkCategory);
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)networkCategory);
         if (handle.Target != null)
         {
-            handlePointer = new IntPtr(*(int*)networkCategory);
-            handle = (GCHandle)handlePointer;
             if (((CCServerProxies.Content.Category)handle.Target).CategoryParameter != null)
             {
-                handlePointer = new IntPtr(*(int*)networkCategory);
-                handle = (GCHandle)handlePointer;
                 var categoryParameters = ((CCServerProxies.Content.Category)handle.Target).CategoryParameter;
                 for (var i = 0; i < categoryParameters.Length; i++)
                 {
@@ -837,8 +826,7 @@ internal partial class Module1
     /// </summary>
     internal unsafe static void FreeCategoryHandle(C4NetCatWrapper* networkCategory)
     {
-        var handlePointer = new IntPtr(*(int*)networkCategory);
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)networkCategory);
         handle.Free();
         *(int*)networkCategory = 0;
     }
@@ -898,21 +886,20 @@ internal partial class Module1
     /// </summary>
     internal static bool HasFamilyDeltas(Connectivity.Library.Common.ContentCenter.Objects.ContentPackage.Package userPackage)
     {
-        System.Collections.ArrayList arrayList = null;
+        System.Collections.ArrayList deltaIndexes;
         if (userPackage == null)
         {
             return false;
         }
         var packageObjectType = userPackage.Objects[0].ObjectTypes[0];
 
-
-        packageObjectType.GetObjectDataIndexes("FamilyParamDelta", "http://www.autodesk.com/msd/plm/schema/library", out arrayList);
-        if (arrayList != null && arrayList.Count != 0)
+        packageObjectType.GetObjectDataIndexes("FamilyParamDelta", "http://www.autodesk.com/msd/plm/schema/library", out deltaIndexes);
+        if (deltaIndexes != null && deltaIndexes.Count != 0)
         {
             return true;
         }
-        packageObjectType.GetObjectDataIndexes("FamilyResDelta", "http://www.autodesk.com/msd/plm/schema/library", out arrayList);
-        return arrayList != null && arrayList.Count != 0;
+        packageObjectType.GetObjectDataIndexes("FamilyResDelta", "http://www.autodesk.com/msd/plm/schema/library", out deltaIndexes);
+        return deltaIndexes != null && deltaIndexes.Count != 0;
     }
 
     /// <summary>
@@ -922,81 +909,51 @@ internal partial class Module1
     /// </summary>
     internal static unsafe string GetCategoryLabel(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 0x48));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 0x48));
         if (handle.Target == null)
         {
-            var label = "Category";
-            handlePointer = new IntPtr(*(int*)((long)tool + 0x48));
-            handle = (GCHandle)handlePointer;
-            handle.Target = label;
+            handle.Target = "Category";
         }
-        handlePointer = new IntPtr(*(int*)((long)tool + 0x48));
-        handle = (GCHandle)handlePointer;
         return (string)handle.Target;
     }
 
     internal unsafe static string GetFamilyStringsLabel(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 0x4C));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 0x4C));
         if (handle.Target == null)
         {
-            var label = "FamilyStrings";
-            handlePointer = new IntPtr(*(int*)((long)tool + 0x4C));
-            handle = (GCHandle)handlePointer;
-            handle.Target = label;
+            handle.Target = "FamilyStrings";
         }
-        handlePointer = new IntPtr(*(int*)((long)tool + 0x4C));
-        handle = (GCHandle)handlePointer;
         return (string)handle.Target;
     }
 
     internal unsafe static string GetXmlLangLabel(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 0x50));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 0x50));
         if (handle.Target == null)
         {
-            var label = "xml:lang";
-            handlePointer = new IntPtr(*(int*)((long)tool + 0x50));
-            handle = (GCHandle)handlePointer;
-            handle.Target = label;
+            handle.Target = "xml:lang";
         }
-        handlePointer = new IntPtr(*(int*)((long)tool + 0x50));
-        handle = (GCHandle)handlePointer;
         return (string)handle.Target;
     }
 
     internal unsafe static string GetCategoriesLabel(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 0x54));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 0x54));
         if (handle.Target == null)
         {
-            var label = "Categories";
-            handlePointer = new IntPtr(*(int*)((long)tool + 0x54));
-            handle = (GCHandle)handlePointer;
-            handle.Target = label;
+            handle.Target = "Categories";
         }
-        handlePointer = new IntPtr(*(int*)((long)tool + 0x54));
-        handle = (GCHandle)handlePointer;
         return (string)handle.Target;
     }
 
     internal unsafe static string GetDomainNameLabel(C4UpdateTool* tool)
     {
-        var handlePointer = new IntPtr(*(int*)((long)tool + 0x58));
-        GCHandle handle = (GCHandle)handlePointer;
+        GCHandle handle = (GCHandle)new IntPtr(*(int*)((long)tool + 0x58));
         if (handle.Target == null)
         {
-            var label = "DomainName";
-            handlePointer = new IntPtr(*(int*)((long)tool + 0x58));
-            handle = (GCHandle)handlePointer;
-            handle.Target = label;
+            handle.Target = "DomainName";
         }
-        handlePointer = new IntPtr(*(int*)((long)tool + 0x58));
-        handle = (GCHandle)handlePointer;
         return (string)handle.Target;
     }
 }
