@@ -587,7 +587,7 @@ internal partial class Module1
         *(int*)((long)vector + 12L) = 0;
     }
 
-    internal static unsafe std.dp* VectorBeginIterator(VectorEp* vector, std.dp* iterator)
+    internal static unsafe std.VectorEpIterator* VectorBeginIterator(VectorEp* vector, std.VectorEpIterator* iterator)
     {
         int* first = (int*)(*(int*)((long)vector + 4L));
         *(int*)iterator = 0;
@@ -601,7 +601,7 @@ internal partial class Module1
         return iterator;
     }
 
-    internal static unsafe std.dp* VectorEndIterator(VectorEp* vector, std.dp* iterator)
+    internal static unsafe std.VectorEpIterator* VectorEndIterator(VectorEp* vector, std.VectorEpIterator* iterator)
     {
         int* last = (int*)(*(int*)((long)vector + 8L));
         *(int*)iterator = 0;
@@ -784,7 +784,7 @@ internal partial class Module1
         FreeFbStorage(vector);
     }
 
-    internal static unsafe std.dq* FbBeginIterator(VectorFb* vector, std.dq* iterator)
+    internal static unsafe std.VectorFbIterator* FbBeginIterator(VectorFb* vector, std.VectorFbIterator* iterator)
     {
         int* first = (int*)(*(int*)((long)vector + 4L));
         *(int*)iterator = 0;
@@ -797,7 +797,7 @@ internal partial class Module1
         return iterator;
     }
 
-    internal static unsafe std.dq* FbEndIterator(VectorFb* vector, std.dq* iterator)
+    internal static unsafe std.VectorFbIterator* FbEndIterator(VectorFb* vector, std.VectorFbIterator* iterator)
     {
         int* last = (int*)(*(int*)((long)vector + 8L));
         *(int*)iterator = 0;
@@ -810,7 +810,7 @@ internal partial class Module1
         return iterator;
     }
 
-    internal static unsafe std.dq* InitDqState(std.dq* iterator)
+    internal static unsafe std.VectorFbIterator* InitFbIteratorState(std.VectorFbIterator* iterator)
     {
         *(int*)iterator = 0;
         *(int*)((long)iterator + 4L) = 0;

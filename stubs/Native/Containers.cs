@@ -201,12 +201,12 @@ internal unsafe struct NodeValueFf
 namespace std
 {
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct dp
+    internal struct VectorEpIterator
     {
     }
 
     [StructLayout(LayoutKind.Sequential, Size = 8)]
-    internal struct dq
+    internal struct VectorFbIterator
     {
     }
 

@@ -136,33 +136,33 @@ public unsafe class VectorAndSlotTests
         var vector = Vector(4);
         var ep = (VectorEp*)vector;
         var iterators = (int*)Module1.@new(32);
-        Module1.VectorBeginIterator(ep, (std.dp*)iterators);
-        Module1.VectorEndIterator(ep, (std.dp*)(iterators + 2));
-        Module1.FbBeginIterator((VectorFb*)vector, (std.dq*)(iterators + 4));
-        Module1.FbEndIterator((VectorFb*)vector, (std.dq*)(iterators + 6));
+        Module1.VectorBeginIterator(ep, (std.VectorEpIterator*)iterators);
+        Module1.VectorEndIterator(ep, (std.VectorEpIterator*)(iterators + 2));
+        Module1.FbBeginIterator((VectorFb*)vector, (std.VectorFbIterator*)(iterators + 4));
+        Module1.FbEndIterator((VectorFb*)vector, (std.VectorFbIterator*)(iterators + 6));
         var expected = new[] { (int)vector, vector[1], (int)vector, vector[2] };
         Assert.Equal(expected, new[] { iterators[0], iterators[1], iterators[2], iterators[3] });
         Assert.Equal(expected, new[] { iterators[4], iterators[5], iterators[6], iterators[7] });
         Assert.Equal(4, *Module1.GetElementPointer(ep, 3));
         Assert.Throws<ArgumentException>(() => Module1.GetElementPointer(ep, 4));
         Assert.Equal(4u, Module1.GetElCount((PointerEl*)vector));
-        Module1.InitDqState((std.dq*)iterators);
+        Module1.InitFbIteratorState((std.VectorFbIterator*)iterators);
         Assert.Equal(0, iterators[0] | iterators[1]);
 
         vector[2] = vector[1] - 4;
-        Assert.Throws<ArgumentException>(() => Module1.VectorBeginIterator(ep, (std.dp*)iterators));
-        Assert.Throws<ArgumentException>(() => Module1.VectorEndIterator(ep, (std.dp*)iterators));
-        Assert.Throws<ArgumentException>(() => Module1.FbBeginIterator((VectorFb*)vector, (std.dq*)iterators));
-        Assert.Throws<ArgumentException>(() => Module1.FbEndIterator((VectorFb*)vector, (std.dq*)iterators));
+        Assert.Throws<ArgumentException>(() => Module1.VectorBeginIterator(ep, (std.VectorEpIterator*)iterators));
+        Assert.Throws<ArgumentException>(() => Module1.VectorEndIterator(ep, (std.VectorEpIterator*)iterators));
+        Assert.Throws<ArgumentException>(() => Module1.FbBeginIterator((VectorFb*)vector, (std.VectorFbIterator*)iterators));
+        Assert.Throws<ArgumentException>(() => Module1.FbEndIterator((VectorFb*)vector, (std.VectorFbIterator*)iterators));
 
         Module1.FreeVectorStorage(ep);
         Assert.Equal(0u, Module1.GetElCount((PointerEl*)vector));
         Assert.Throws<ArgumentException>(() => Module1.GetElementPointer(ep, 0));
         var empty = Vector(0);
-        Module1.VectorBeginIterator((VectorEp*)empty, (std.dp*)iterators);
-        Module1.VectorEndIterator((VectorEp*)empty, (std.dp*)iterators);
-        Module1.FbBeginIterator((VectorFb*)empty, (std.dq*)iterators);
-        Module1.FbEndIterator((VectorFb*)empty, (std.dq*)iterators);
+        Module1.VectorBeginIterator((VectorEp*)empty, (std.VectorEpIterator*)iterators);
+        Module1.VectorEndIterator((VectorEp*)empty, (std.VectorEpIterator*)iterators);
+        Module1.FbBeginIterator((VectorFb*)empty, (std.VectorFbIterator*)iterators);
+        Module1.FbEndIterator((VectorFb*)empty, (std.VectorFbIterator*)iterators);
 
         // The last two only reset the slots; the others free the storage, which the heap hands
         // out again first.
